@@ -194,9 +194,8 @@ namespace NitroExplorer
                 else
                 {
                     LoadFile(FilenameToUse, FileID, DirID);
+                    FileID += 1;
                 }
-                // This advances on folder entries too, not only on files.
-                FileID += 1;
             }
             // Restore the position so the caller's entry loop carries on from its next entry.
             rfs.Seek(tmp, SeekOrigin.Begin);
@@ -278,7 +277,7 @@ namespace NitroExplorer
                 }
 
                 rfs.Seek(FileOffset + FIMGOffset, SeekOrigin.Begin);
-                byte[] DataToMove = new byte[FIMGSize - FileOffset + 1];
+                byte[] DataToMove = new byte[FIMGSize - 8 - FileOffset];
                 rfs.Read(DataToMove, 0, DataToMove.Length);
                 rfs.Seek(FileOffset + SignedCheat + FIMGOffset, SeekOrigin.Begin);
                 rfs.Write(DataToMove, 0, DataToMove.Length);
