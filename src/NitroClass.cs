@@ -226,7 +226,6 @@ namespace NitroExplorer
             FileNames[FileID] = FileName;
             FileOffsets[FileID] = ROMOffset;
             FileSizes[FileID] = ROMOffsetEnd - ROMOffset;
-            FileCount += 1;
 
             // Restore the position so LoadDir keeps reading entries where it left off.
             rfs.Seek(tmp, SeekOrigin.Begin);
@@ -235,92 +234,102 @@ namespace NitroExplorer
         public byte[] ExtractFile(UInt16 FileID)
         {
             rfs = new FileStream(ROMFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
-            // Stored offsets are relative to the FIMG data start.
-            rfs.Seek(FIMGOffset + FileOffsets[FileID], SeekOrigin.Begin);
-            byte[] WriteMe = new byte[FileSizes[FileID]];
-            rfs.Read(WriteMe, 0, (int)FileSizes[FileID]);
-            rfs.Dispose();
-            return WriteMe;
+            try
+            {
+                // Stored offsets are relative to the FIMG data start.
+                rfs.Seek(FIMGOffset + FileOffsets[FileID], SeekOrigin.Begin);
+                byte[] WriteMe = new byte[FileSizes[FileID]];
+                rfs.Read(WriteMe, 0, (int)FileSizes[FileID]);
+                return WriteMe;
+            }
+            finally
+            {
+                rfs.Dispose();
+            }
         }
 
         public void ReplaceFile(UInt16 FileID, byte[] NewFile)
         {
             // Open exclusively, because offsets and data are rewritten in place.
             rfs = new FileStream(ROMFilename, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
-
-            uint FileOffset = FileOffsets[FileID];
-            // A positive SizeDif means the new data is larger than the old. A 100-byte file
-            // replaced by 120 bytes gives 20.
-            int SizeDif = (int)(NewFile.Length - (int)FileSizes[FileID]);
-            
-            // Every file stored after this one moves up by SizeDif. Both its start and end fields
-            // in the FATB are shifted.
-            if (SizeDif > 0) //old file is smaller than the new file, so we need to move all the files after this.
+            try
             {
-                uint SignedCheat = (uint)SizeDif;
-                foreach (UInt16 ID in FileNames.Keys)
+                uint FileOffset = FileOffsets[FileID];
+                // A positive SizeDif means the new data is larger than the old. A 100-byte file
+                // replaced by 120 bytes gives 20.
+                int SizeDif = (int)(NewFile.Length - (int)FileSizes[FileID]);
+            
+                // Every file stored after this one moves up by SizeDif. Both its start and end fields
+                // in the FATB are shifted.
+                if (SizeDif > 0) //old file is smaller than the new file, so we need to move all the files after this.
                 {
-                    UInt32 OldOffset = FileOffsets[ID];
-                    if (OldOffset > FileOffset)
+                    uint SignedCheat = (uint)SizeDif;
+                    foreach (UInt16 ID in FileNames.Keys)
                     {
-                        OldOffset += SignedCheat;
+                        UInt32 OldOffset = FileOffsets[ID];
+                        if (OldOffset > FileOffset)
+                        {
+                            OldOffset += SignedCheat;
 
-                        FileOffsets[ID] = OldOffset;
-                        rfs.Seek(FATBOffset + 4 + (ID * 8), SeekOrigin.Begin);
-                        WriteUInt(rfs, OldOffset);
+                            FileOffsets[ID] = OldOffset;
+                            rfs.Seek(FATBOffset + 4 + (ID * 8), SeekOrigin.Begin);
+                            WriteUInt(rfs, OldOffset);
 
-                        // After WriteUInt the stream sits on this file's end field.
-                        uint FileEnd = ReadUInt(rfs) + SignedCheat;
-                        rfs.Seek(-4, SeekOrigin.Current);
-                        WriteUInt(rfs, FileEnd);
+                            // After WriteUInt the stream sits on this file's end field.
+                            uint FileEnd = ReadUInt(rfs) + SignedCheat;
+                            rfs.Seek(-4, SeekOrigin.Current);
+                            WriteUInt(rfs, FileEnd);
+                        }
                     }
-                }
 
+                    rfs.Seek(FileOffset + FIMGOffset, SeekOrigin.Begin);
+                    byte[] DataToMove = new byte[FIMGSize - 8 - FileOffset];
+                    rfs.Read(DataToMove, 0, DataToMove.Length);
+                    rfs.Seek(FileOffset + SignedCheat + FIMGOffset, SeekOrigin.Begin);
+                    rfs.Write(DataToMove, 0, DataToMove.Length);
+
+                    FIMGSize += (uint)SizeDif;
+                    rfs.Seek(FIMGOffset - 4, SeekOrigin.Begin);
+                    WriteUInt(rfs, FIMGSize);
+
+                    // The dword at offset 8 of the header is updated by the same growth.
+                    rfs.Seek(8, SeekOrigin.Begin);
+                    uint BlockEnd = ReadUInt(rfs);
+                    BlockEnd += (uint)SizeDif;
+                    rfs.Seek(8, SeekOrigin.Begin);
+                    WriteUInt(rfs, BlockEnd);
+                }
                 rfs.Seek(FileOffset + FIMGOffset, SeekOrigin.Begin);
-                byte[] DataToMove = new byte[FIMGSize - 8 - FileOffset];
-                rfs.Read(DataToMove, 0, DataToMove.Length);
-                rfs.Seek(FileOffset + SignedCheat + FIMGOffset, SeekOrigin.Begin);
-                rfs.Write(DataToMove, 0, DataToMove.Length);
-
-                FIMGSize += (uint)SizeDif;
-                rfs.Seek(FIMGOffset - 4, SeekOrigin.Begin);
-                WriteUInt(rfs, FIMGSize);
-
-                // The dword at offset 8 of the header is updated by the same growth.
-                rfs.Seek(8, SeekOrigin.Begin);
-                uint BlockEnd = ReadUInt(rfs);
-                BlockEnd += (uint)SizeDif;
-                rfs.Seek(8, SeekOrigin.Begin);
-                WriteUInt(rfs, BlockEnd);
-            }
-            rfs.Seek(FileOffset + FIMGOffset, SeekOrigin.Begin);
-            rfs.Write(NewFile, 0, NewFile.Length);
+                rfs.Write(NewFile, 0, NewFile.Length);
             
-            // This is the end field, at +8 within the entry. A negative result makes
-            // Convert.ToUInt32 throw OverflowException.
-            rfs.Seek(FATBOffset + 4 + 4 + (FileID * 8), SeekOrigin.Begin);
-            uint OldFileOffset = ReadUInt(rfs);
-            rfs.Seek(-4, SeekOrigin.Current);
-            WriteUInt(rfs, Convert.ToUInt32(OldFileOffset + SizeDif));
+                // This is the end field, at +8 within the entry. A negative result makes
+                // Convert.ToUInt32 throw OverflowException.
+                rfs.Seek(FATBOffset + 4 + 4 + (FileID * 8), SeekOrigin.Begin);
+                uint OldFileOffset = ReadUInt(rfs);
+                rfs.Seek(-4, SeekOrigin.Current);
+                WriteUInt(rfs, Convert.ToUInt32(OldFileOffset + SizeDif));
 
-            FileSizes[FileID] = (uint)NewFile.Length;
+                FileSizes[FileID] = (uint)NewFile.Length;
 
-            // Shrinking leaves the other files and the block sizes untouched. Only this entry's
-            // end moves.
-            if (SizeDif < 0) //if the new file is smaller, write garbage over the end
-            {
-                byte[] WriteMe = new byte[-SizeDif];
-                for (int a = 0; a < WriteMe.Length; a++)
+                // Shrinking leaves the other files and the block sizes untouched. Only this entry's
+                // end moves.
+                if (SizeDif < 0) //if the new file is smaller, write garbage over the end
                 {
-                    WriteMe[a] = 0xFF;
+                    byte[] WriteMe = new byte[-SizeDif];
+                    for (int a = 0; a < WriteMe.Length; a++)
+                    {
+                        WriteMe[a] = 0xFF;
+                    }
+                    // Fill from the new end up to the old end. OldFileOffset holds the end value read
+                    // before the update.
+                    rfs.Seek(FIMGOffset + OldFileOffset + SizeDif, SeekOrigin.Begin);
+                    rfs.Write(WriteMe, 0, WriteMe.Length);
                 }
-                // Fill from the new end up to the old end. OldFileOffset holds the end value read
-                // before the update.
-                rfs.Seek(FIMGOffset + OldFileOffset + SizeDif, SeekOrigin.Begin);
-                rfs.Write(WriteMe, 0, WriteMe.Length);
             }
-
-            rfs.Dispose();
+            finally
+            {
+                rfs.Dispose();
+            }
         }
 
 
