@@ -72,9 +72,9 @@ namespace NitroExplorer
             rfs.Seek(FIMGOffset + 4, SeekOrigin.Begin);
             FIMGSize = ReadUInt(rfs);
 
-            // The cast to long keeps the sum of three uints from wrapping and slipping past this
+            // The cast to long keeps the sum of these uints from wrapping and slipping past this
             // check.
-            if ((long)0x10 + FATBSize + FNTBSize + FIMGSize > rfs.Length)
+            if ((long)FATBOffset + FATBSize + FNTBSize + FIMGSize > rfs.Length)
             {
                 rfs.Dispose();
                 throw new Exception("The NARC blocks run past the end of the file.");
@@ -158,11 +158,11 @@ namespace NitroExplorer
             // IsRoot set.
             if (Parent == 0)
             {
-                if (DirReady != null) { DirReady((int)0xF000, 0, "Root", true); }
+                if (DirReady != null) { DirReady(0xF000, 0, "Root", true); }
             }
             else
             {
-                if (DirReady != null) { DirReady((int)DirID, (int)Parent, DirName, false); }
+                if (DirReady != null) { DirReady(DirID, Parent, DirName, false); }
             }
 
 
@@ -257,7 +257,7 @@ namespace NitroExplorer
                 uint FileOffset = FileOffsets[FileID];
                 // A positive SizeDif means the new data is larger than the old. A 100-byte file
                 // replaced by 120 bytes gives 20.
-                int SizeDif = (int)(NewFile.Length - (int)FileSizes[FileID]);
+                int SizeDif = NewFile.Length - (int)FileSizes[FileID];
             
                 // Every file stored after this one moves up by SizeDif. Both its start and end fields
                 // in the FATB are shifted.
@@ -358,8 +358,7 @@ namespace NitroExplorer
             byte[] Buffer = new byte[2];
             fs.Read(Buffer, 0, 2);
             // Little-endian: the bytes 0x34 0x12 give 0x1234.
-            UInt16 tmp = (UInt16)(Buffer[0] + (Buffer[1]*0x100));
-            return tmp;
+            return (UInt16)(Buffer[0] + (Buffer[1]*0x100));
         }
 
         string ReadString(FileStream fs, int StringLength)
@@ -385,14 +384,13 @@ namespace NitroExplorer
         void WriteUInt(FileStream fs, uint WriteThis)
         {
             byte[] Buffer = new byte[4];
-            uint TempNumber = WriteThis;
-            Buffer[0] = (byte) (TempNumber & 0xFF);
-            TempNumber >>= 8;
-            Buffer[1] = (byte)(TempNumber & 0xFF);
-            TempNumber >>= 8;
-            Buffer[2] = (byte)(TempNumber & 0xFF);
-            TempNumber >>= 8;
-            Buffer[3] = (byte)TempNumber;
+            Buffer[0] = (byte) (WriteThis & 0xFF);
+            WriteThis >>= 8;
+            Buffer[1] = (byte)(WriteThis & 0xFF);
+            WriteThis >>= 8;
+            Buffer[2] = (byte)(WriteThis & 0xFF);
+            WriteThis >>= 8;
+            Buffer[3] = (byte)WriteThis;
             fs.Write(Buffer, 0, 4);
         }
         
