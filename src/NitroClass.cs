@@ -305,9 +305,9 @@ namespace NitroExplorer
                 // This is the end field, at +8 within the entry. A negative result makes
                 // Convert.ToUInt32 throw OverflowException.
                 rfs.Seek(FATBOffset + 4 + 4 + (FileID * 8), SeekOrigin.Begin);
-                uint OldFileOffset = ReadUInt(rfs);
+                uint OldFileEnd = ReadUInt(rfs);
                 rfs.Seek(-4, SeekOrigin.Current);
-                WriteUInt(rfs, Convert.ToUInt32(OldFileOffset + SizeDif));
+                WriteUInt(rfs, Convert.ToUInt32(OldFileEnd + SizeDif));
 
                 FileSizes[FileID] = (uint)NewFile.Length;
 
@@ -320,9 +320,9 @@ namespace NitroExplorer
                     {
                         WriteMe[a] = 0xFF;
                     }
-                    // Fill from the new end up to the old end. OldFileOffset holds the end value read
+                    // Fill from the new end up to the old end. OldFileEnd holds the end value read
                     // before the update.
-                    rfs.Seek(FIMGOffset + OldFileOffset + SizeDif, SeekOrigin.Begin);
+                    rfs.Seek(FIMGOffset + OldFileEnd + SizeDif, SeekOrigin.Begin);
                     rfs.Write(WriteMe, 0, WriteMe.Length);
                 }
             }
