@@ -66,7 +66,7 @@ namespace NitroExplorer.Tests
         }
 
         [Fact]
-        public void BadArgumentsAndFailedJobsExitWithOne()
+        public void BadArgumentsAndFailedCommandsExitWithOne()
         {
             string NotANarc = Narc.TempPath();
             File.WriteAllText(NotANarc, "Hello, world");
